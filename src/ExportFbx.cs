@@ -1,19 +1,8 @@
 using System;
 using Stingray.Foundation.Application;
-using Stingray.Foundation.Cell;
-using Stingray.Foundation.Configuration;
-using Stingray.Foundation.Contracts;
-using Stingray.Foundation.Docking;
 using Stingray.Foundation.Engine;
-using Stingray.Foundation.Mvvm;
-using Stingray.Foundation.Property;
-using Stingray.Foundation.Reflection;
-using Stingray.Foundation.Shared;
-using Stingray.Foundation.Shell;
 using JetBrains.Annotations;
 using Stingray.Foundation.Host;
-using Stingray.Foundation.Help;
-using Stingray.Common.Protocols;
 
 namespace Stingray.Module.LevelEditor
 {
