@@ -96,7 +96,12 @@ namespace Stingray.Foundation.ObjectEditing
         private readonly LevelEditingService _level_editing_service;
         public readonly List<string> Calls = new List<string>();
 
-        public ObjectEditingService(LevelEditingService level_editing_service) { _level_editing_service = level_editing_service; }
+        public ObjectEditingService(LevelEditingService level_editing_service)
+        {
+            _level_editing_service = level_editing_service;
+            // A new or loaded level starts with nothing selected.
+            level_editing_service.CurrentLevelChanged += (sender, e) => PerformSetSelectionCommand(Make.ReadOnlyCollection.Empty<object>());
+        }
 
         public ReadOnlyCollection<object> SelectedObjects { get; private set; } = Make.ReadOnlyCollection.Empty<object>();
 

@@ -23,11 +23,11 @@ public class MenuTests : HostTest
         host.Module.Unload();
         ShowMenu(host);
         host.LevelEditing.IsLoadingLevel = true;
-        Select(host);
+        Select(host, "crate_1");
 
         Assert.Empty(host.Host.Calls);
         Assert.Equal(new[] { false }, Disabled(host, LevelMenus));
-        Assert.Equal(new[] { false }, Disabled(host, SelectionMenus));
+        Assert.Equal(new[] { true }, Disabled(host, SelectionMenus));
     }
 
     [Fact]
@@ -60,7 +60,6 @@ public class MenuTests : HostTest
     public void Selection_menus_follow_the_selection()
     {
         var host = LoadedHost(out _);
-        Select(host);
         Assert.Equal(new[] { true }, Disabled(host, SelectionMenus));
         host.Host.RunMenu("Edit/Duplicate");
         Assert.Equal("Disabled Edit/Duplicate", host.Host.Calls.Last());
@@ -73,6 +72,7 @@ public class MenuTests : HostTest
     public void Edit_commands_reach_the_level_editing_service()
     {
         var host = LoadedHost(out _);
+        Select(host, "crate_1");
         foreach (var command in new[] { "Duplicate", "Cut", "Copy", "Paste", "Delete" })
             host.Host.RunMenu("Edit/" + command);
         Assert.Equal(new[] { "CloneSelection", "CutSelectedLevelObjects", "CopySelectedLevelObjects", "PasteFromClipboard True", "DeleteLevelSelectedObjects" },
