@@ -3,6 +3,7 @@
 // opens a new empty level.
 using System;
 using System.IO;
+using System.Linq;
 using Stingray.Foundation.Application;
 using Stingray.Foundation.DCCLink;
 using Stingray.Foundation.Asset;
@@ -13,6 +14,7 @@ using Stingray.Foundation.ObjectEditing;
 using Stingray.Foundation.Project;
 using Stingray.Foundation.Unit;
 using Stingray.Module.LevelEditor;
+using Stingray.Options;
 
 public class LevelEditorHost
 {
@@ -48,5 +50,12 @@ public class LevelEditorHost
         for (int i = 0; i < EngineViewportService.AllLevelViewportNames.Length; i++)
             Viewports.AddViewport(ViewportId(i), EngineViewportService.AllLevelViewportNames[i]);
         LevelEditing.CreateNewLevel();
+    }
+
+    /// <summary>The user selects these objects of the edited level.</summary>
+    public void Select(params string[] ids)
+    {
+        var level = LevelEditing.EditedLevel.Value;
+        ObjectEditing.PerformSetSelectionCommand(ids.Select(id => (object)level.GetObjectById(id).Value).ToReadOnlyList());
     }
 }

@@ -67,10 +67,7 @@ object Run(string command, string rest, string[] words)
             return host.Marshalling.Invoke(RemoteIdentifier.GetName(host.Module), words[0], arg == "" ? new string[0] : new[] { arg });
         case "asset": host.Assets.InvokeAsset(rest); break;
         case "action": return host.Assets.RunAction(rest);
-        case "select":
-            var level = host.LevelEditing.EditedLevel.Value;
-            host.ObjectEditing.PerformSetSelectionCommand(words.Select(id => (object)level.GetObjectById(id).Value).ToReadOnlyList());
-            break;
+        case "select": host.Select(words); break;
         case "explore":
             explorer = host.UnitEditing.CreateObjectExplorer(host.ObjectEditing.SelectedObjects);
             if (explorer == null)

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace Stingray.Foundation.Application
@@ -77,7 +78,7 @@ namespace Stingray.Foundation.Application
 
         public void EmitEvent(string name, List<object> args)
         {
-            Calls.Add(string.Join(" ", "EmitEvent", name, string.Join(" ", args ?? new List<object>())).TrimEnd());
+            Calls.Add(string.Join(" ", new object[] { "EmitEvent", name }.Concat(args ?? new List<object>())));
         }
 
         /// <summary>Host side: the front end calls a public method of a registered object.</summary>

@@ -133,20 +133,25 @@ namespace Stingray.Foundation.Level
         public void PerformSetShowGridAtOriginCommand(bool show)
         {
             ShowGridAtOrigin = show;
-            Perform("PerformSetShowGridAtOriginCommand " + show, new string[0], null);
+            Record("PerformSetShowGridAtOriginCommand " + show);
         }
 
         public void PerformSetAreGizmosVisibleCommand(bool visible)
         {
             AreGizmosVisible = visible;
-            Perform("PerformSetAreGizmosVisibleCommand " + visible, new string[0], null);
+            Record("PerformSetAreGizmosVisibleCommand " + visible);
         }
 
         private void Perform(string call, IEnumerable<string> ids, Action<LevelObject> change)
         {
             Objects.Where(level_object => ids.Contains(level_object.Id)).ForEach(change);
+            Record(string.Join(" ", new[] { call }.Concat(ids)));
+        }
+
+        private void Record(string call)
+        {
             NeedsSaving = true;
-            Calls.Add(string.Join(" ", new[] { call }.Concat(ids)));
+            Calls.Add(call);
         }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Stingray.Options;
 
 /// <summary>Each test gets its own project folder and an example host, as the start joins the module.</summary>
 public abstract class HostTest : IDisposable
@@ -32,12 +31,6 @@ public abstract class HostTest : IDisposable
         path = WriteLevel();
         host.LevelEditing.LoadLevel(path);
         return host;
-    }
-
-    protected static void Select(LevelEditorHost host, params string[] ids)
-    {
-        var level = host.LevelEditing.EditedLevel.Value;
-        host.ObjectEditing.PerformSetSelectionCommand(ids.Select(id => (object)level.GetObjectById(id).Value).ToReadOnlyList());
     }
 
     protected static Dictionary<string, object> Viewport(int index)

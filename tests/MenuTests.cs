@@ -23,7 +23,7 @@ public class MenuTests : HostTest
         host.Module.Unload();
         ShowMenu(host);
         host.LevelEditing.IsLoadingLevel = true;
-        Select(host, "crate_1");
+        host.Select("crate_1");
 
         Assert.Empty(host.Host.Calls);
         Assert.Equal(new[] { false }, Disabled(host, LevelMenus));
@@ -64,7 +64,7 @@ public class MenuTests : HostTest
         host.Host.RunMenu("Edit/Duplicate");
         Assert.Equal("Disabled Edit/Duplicate", host.Host.Calls.Last());
 
-        Select(host, "crate_1");
+        host.Select("crate_1");
         Assert.Equal(new[] { false }, Disabled(host, SelectionMenus));
     }
 
@@ -72,7 +72,7 @@ public class MenuTests : HostTest
     public void Edit_commands_reach_the_level_editing_service()
     {
         var host = LoadedHost(out _);
-        Select(host, "crate_1");
+        host.Select("crate_1");
         foreach (var command in new[] { "Duplicate", "Cut", "Copy", "Paste", "Delete" })
             host.Host.RunMenu("Edit/" + command);
         Assert.Equal(new[] { "CloneSelection", "CutSelectedLevelObjects", "CopySelectedLevelObjects", "PasteFromClipboard True", "DeleteLevelSelectedObjects" },
@@ -83,7 +83,7 @@ public class MenuTests : HostTest
     public void Deselect_all_clears_a_pending_creator_pick_first()
     {
         var host = LoadedHost(out _);
-        Select(host, "crate_1");
+        host.Select("crate_1");
         host.ObjectCreator.SelectedItem = "props/lamp";
 
         host.Host.RunMenu("Edit/Deselect All");
@@ -192,7 +192,7 @@ public class MenuTests : HostTest
         host.Host.RunMenu("Edit/Object Visibility/Hide Unselected");
         Assert.Empty(host.LevelEditing.Calls);
 
-        Select(host, "crate_1");
+        host.Select("crate_1");
         host.Host.RunMenu("Edit/Object Visibility/Hide Unselected");
         Assert.Equal(VisibilityType.HIDDEN, level.GetObjectGlobalVisibility("smoke_1"));
         Assert.Equal(VisibilityType.VISIBLE, level.GetObjectGlobalVisibility("crate_1"));
@@ -209,7 +209,7 @@ public class MenuTests : HostTest
     public void Frame_all_and_frame_selected()
     {
         var host = LoadedHost(out _);
-        Select(host, "ground");
+        host.Select("ground");
         host.Host.RunMenu("Edit/Frame All");
         host.Host.RunMenu("Edit/Frame Selected");
         Assert.Equal(new[] { "FrameLevelObjectsInFocusedViewport crate_1 ground smoke_1", "FrameLevelObjectsInFocusedViewport ground" },

@@ -20,7 +20,7 @@ public class ModuleTests : HostTest
     public void Unit_explorer_scopes_the_property_editor_to_the_picked_components()
     {
         var host = LoadedHost(out _);
-        Select(host, "crate_1");
+        host.Select("crate_1");
         var explorer = (UnitExplorerViewModel)host.UnitEditing.CreateObjectExplorer(host.ObjectEditing.SelectedObjects);
         var descriptor = explorer.CustomEditorDescriptor;
         Assert.All(descriptor.ControllerFiles.Concat(descriptor.CssFiles).Append(descriptor.Html), path => Assert.True(File.Exists(path), path));
@@ -35,9 +35,9 @@ public class ModuleTests : HostTest
                      host.ObjectEditing.Calls.Select(call => call.Substring("PerformChangePropertyScopeCommand ".Length)));
         Assert.Equal("SelectElement crate_1/light", host.LevelEditing.Calls.Single());
 
-        Select(host, "ground");
+        host.Select("ground");
         Assert.Null(host.UnitEditing.CreateObjectExplorer(host.ObjectEditing.SelectedObjects));
-        Select(host, "smoke_1");
+        host.Select("smoke_1");
         Assert.Null(host.UnitEditing.CreateObjectExplorer(host.ObjectEditing.SelectedObjects));
     }
 

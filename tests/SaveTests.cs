@@ -145,7 +145,7 @@ public class SaveTests : HostTest
     public void Export_selected_sends_the_canonical_path_and_needs_a_project()
     {
         var host = LoadedHost(out _);
-        Select(host, "crate_1");
+        host.Select("crate_1");
         host.Host.RunMenu("File/Export Selected");
         var fbx = Path.Combine(Folder, "export", "..", "crate.fbx");
         host.Host.Answer(fbx);

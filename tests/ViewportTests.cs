@@ -15,7 +15,7 @@ public class ViewportTests : HostTest
     public void Viewport_menu_offers_find_and_open_for_one_selected_object()
     {
         var host = LoadedHost(out _);
-        Select(host, "crate_1");
+        host.Select("crate_1");
         Assert.StartsWith("Show [Find Selected Asset in Browser, Open Selected in Unit Editor, -, Cut", ShowMenu(host));
         host.Host.Pick("Find Selected Asset in Browser");
         ShowMenu(host);
@@ -23,12 +23,12 @@ public class ViewportTests : HostTest
         Assert.Equal("EmitEvent OfferGotoResourcePath props/crate.unit", host.Marshalling.Calls.Single());
         Assert.Equal("InvokeAsset " + Folder + "/props/crate.unit", host.Assets.Calls.Single());
 
-        Select(host, "smoke_1");
+        host.Select("smoke_1");
         Assert.StartsWith("Show [Find Selected Asset in Browser, -, Cut", ShowMenu(host));
         host.Host.Pick("Find Selected Asset in Browser");
         Assert.Equal("EmitEvent OfferGotoResourcePath fx/smoke.particle_editor", host.Marshalling.Calls.Last());
 
-        Select(host, "crate_1", "smoke_1");
+        host.Select("crate_1", "smoke_1");
         Assert.StartsWith("Show [Cut", ShowMenu(host));
     }
 
@@ -42,7 +42,7 @@ public class ViewportTests : HostTest
         Assert.Equal("Disabled Cut", host.Host.Calls.Last());
         Assert.Equal("PasteFromClipboard True", host.LevelEditing.Calls.Single());
 
-        Select(host, "crate_1", "ground");
+        host.Select("crate_1", "ground");
         ShowMenu(host);
         host.Host.Pick("Copy");
         Assert.Equal("CopySelectedLevelObjects", host.LevelEditing.Calls.Last());
@@ -52,7 +52,7 @@ public class ViewportTests : HostTest
     public void Viewport_menu_moves_the_selection_to_a_layer_or_a_new_one()
     {
         var host = LoadedHost(out _);
-        Select(host, "crate_1", "smoke_1");
+        host.Select("crate_1", "smoke_1");
         Assert.Contains("Move Selection to Layer [Default, Props, -, New Layer]", ShowMenu(host));
         host.Host.Pick("Move Selection to Layer/Default");
         var level = host.LevelEditing.EditedLevel.Value;
@@ -83,7 +83,7 @@ public class ViewportTests : HostTest
 
         host.DccLink.Connect("modeler");
         Assert.DoesNotContain("modeler", ShowMenu(host));
-        Select(host, "ground");
+        host.Select("ground");
         ShowMenu(host);
         host.Host.Pick("Send selected level objects to modeler");
         Assert.Equal("StartEditLevel modeler", host.DccLink.Calls.Single());
@@ -107,7 +107,7 @@ public class ViewportTests : HostTest
         var picked = new List<string>();
         host.Module.RegisterViewportContextMenu("Inspect", new ContextMenuItem { label = "Inspect", callback = result => picked.Add(result.ItemId) });
         Assert.Throws<ArgumentException>(() => host.Module.RegisterViewportContextMenu("Inspect", new ContextMenuItem()));
-        Select(host, "crate_1");
+        host.Select("crate_1");
         ShowMenu(host);
         host.Host.Pick("Inspect");
         Assert.Equal("Inspect", picked.Single());
