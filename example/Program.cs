@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using Stingray.Foundation.Camera;
 using Stingray.Foundation.Engine;
+using Stingray.Foundation.Level;
 using Stingray.Foundation.ObjectEditing;
 using Stingray.Module.LevelEditor;
 using Stingray.Options;
@@ -22,6 +23,8 @@ var printed = new int[calls.Length];
 int printed_messages = 0;
 IObjectExplorerViewModel explorer = null;
 
+host.LevelEditing.PropertyChanged += (sender, e) =>
+    Console.WriteLine("level: " + e.PropertyName + " = " + typeof(LevelEditingService).GetProperty(e.PropertyName).GetValue(host.LevelEditing));
 host.Module.PropertyChanged += (sender, e) => Console.WriteLine("module: " + e.PropertyName + " = " + host.Module.FocusedViewportId);
 for (int i = 0; i < EngineViewportService.AllLevelViewportNames.Length; i++)
     Console.WriteLine("viewport " + EngineViewportService.AllLevelViewportNames[i] + " " + LevelEditorHost.ViewportId(i));
@@ -64,7 +67,13 @@ object Run(string command, string rest, string[] words)
         case "cancel": host.Host.Cancel(); break;
         case "call":
             var arg = string.Join(" ", words.Skip(1));
-            return host.Marshalling.Invoke(RemoteIdentifier.GetName(host.Module), words[0], arg == "" ? new string[0] : new[] { arg });
+            // The front end passes an empty field as an empty string.
+            var no_args = arg == "" && host.Module.GetType().GetMethod(words[0])?.GetParameters().Length != 1;
+            return host.Marshalling.Invoke(RemoteIdentifier.GetName(host.Module), words[0], no_args ? new string[0] : new[] { arg });
+        case "menus":
+            host.Host.MenuActions.Values.ForEach(action => Console.WriteLine("menu " + (action.Checkable ? (action.IsChecked ? "[x] " : "[ ] ") : "")
+                                                                             + action.Path + (action.Disabled ? " (disabled)" : "")));
+            break;
         case "asset": host.Assets.InvokeAsset(rest); break;
         case "action": return host.Assets.RunAction(rest);
         case "select": host.Select(words); break;

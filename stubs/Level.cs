@@ -199,7 +199,11 @@ namespace Stingray.Foundation.Level
             set { EditedLevel.Do(level => level.NeedsSaving = value); }
         }
 
-        public void CreateNewLevel() { SetLevel(new Level(), new Option<string>()); }
+        public void CreateNewLevel()
+        {
+            Calls.Add("CreateNewLevel");
+            SetLevel(new Level(), new Option<string>());
+        }
 
         public void LoadLevel(string path)
         {
@@ -213,6 +217,7 @@ namespace Stingray.Foundation.Level
             {
                 IsLoadingLevel = false;
             }
+            Calls.Add("LoadLevel " + path);
             SetLevel(level, Option.Some(path));
         }
 
@@ -223,6 +228,7 @@ namespace Stingray.Foundation.Level
         public bool SaveAs(string path)
         {
             File.WriteAllText(path, JsonSerializer.Serialize((Level)EditedLevel.Value, LevelFileOptions));
+            Calls.Add("SaveAs " + path);
             SaveFilePath = Option.Some(path);
             NeedsSaving = false;
             PostSaveLevel?.Invoke(this, new EventArg<string>(path));

@@ -15,7 +15,13 @@ public abstract class HostTest : IDisposable
 
     public void Dispose() { Directory.Delete(Folder, true); }
 
-    protected LevelEditorHost NewHost(bool with_project = true) { return new LevelEditorHost(with_project ? Folder : null); }
+    /// <summary>A host with a new empty level; its level editing calls start after that.</summary>
+    protected LevelEditorHost NewHost(bool with_project = true)
+    {
+        var host = new LevelEditorHost(with_project ? Folder : null);
+        host.LevelEditing.Calls.Clear();
+        return host;
+    }
 
     protected string WriteLevel(string name = "levels/main.level", string json = LevelJson)
     {
@@ -30,6 +36,7 @@ public abstract class HostTest : IDisposable
         var host = NewHost();
         path = WriteLevel();
         host.LevelEditing.LoadLevel(path);
+        host.LevelEditing.Calls.Clear();
         return host;
     }
 
