@@ -71,8 +71,7 @@ object Run(string command, string rest, string[] words)
             var no_args = arg == "" && host.Module.GetType().GetMethod(words[0])?.GetParameters().Length != 1;
             return host.Marshalling.Invoke(RemoteIdentifier.GetName(host.Module), words[0], no_args ? new string[0] : new[] { arg });
         case "menus":
-            host.Host.MenuActions.Values.ForEach(action => Console.WriteLine("menu " + (action.Checkable ? (action.IsChecked ? "[x] " : "[ ] ") : "")
-                                                                             + action.Path + (action.Disabled ? " (disabled)" : "")));
+            host.Host.MenuActions.Values.ForEach(action => Console.WriteLine("menu " + action));
             break;
         case "asset": host.Assets.InvokeAsset(rest); break;
         case "action": return host.Assets.RunAction(rest);

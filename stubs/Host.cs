@@ -37,6 +37,8 @@ namespace Stingray.Foundation.Host
         public bool Disabled { get; set; }
         public bool Checkable { get; set; }
         public bool IsChecked { get; set; }
+
+        public override string ToString() { return ContextMenuEntry.Marked(Path, Checkable, IsChecked, !Disabled); }
     }
 
     public delegate void ContextMenuDelegate(ContextMenuResult result);
@@ -60,7 +62,13 @@ namespace Stingray.Foundation.Host
                 return "-";
             if (Submenu != null)
                 return Label + " " + Submenu;
-            return (Checkable ? (IsChecked ? "[x] " : "[ ] ") : "") + Label + (Enabled ? "" : " (disabled)");
+            return Marked(Label, Checkable, IsChecked, Enabled);
+        }
+
+        /// <summary>A menu item's text with the marks the editor shows: its check box and its disabled state.</summary>
+        public static string Marked(string text, bool checkable, bool is_checked, bool enabled)
+        {
+            return (checkable ? (is_checked ? "[x] " : "[ ] ") : "") + text + (enabled ? "" : " (disabled)");
         }
     }
 
