@@ -183,7 +183,12 @@ namespace Stingray.Foundation.Host
             if (action.Disabled)
                 Calls.Add("Disabled " + path);
             else
+            {
+                // A picked checkable action flips its own mark first; the handler may still set it.
+                if (action.Checkable)
+                    action.IsChecked = !action.IsChecked;
                 action.Executed();
+            }
         }
 
         /// <summary>Host side: the user picks an item of the shown context menu by its label path, e.g. "Cameras/Top".</summary>

@@ -175,6 +175,7 @@ public class MenuTests : HostTest
         var level = host.LevelEditing.EditedLevel.Value;
         Assert.False(level.AreGizmosVisible);
         Assert.True(level.NeedsSaving);
+        Assert.False(actions["Edit/Gizmos"].IsChecked);
 
         host.LevelEditing.LoadLevel(WriteLevel());
         Assert.False(actions["Edit/Grid"].IsChecked);
@@ -182,6 +183,7 @@ public class MenuTests : HostTest
         host.Host.RunMenu("Edit/Grid");
         Assert.True(host.LevelEditing.EditedLevel.Value.ShowGridAtOrigin);
         Assert.Equal("PerformSetShowGridAtOriginCommand True", host.LevelEditing.Calls.Last());
+        Assert.True(actions["Edit/Grid"].IsChecked);
     }
 
     [Fact]
