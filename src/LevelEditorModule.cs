@@ -737,15 +737,14 @@ namespace Stingray.Module.LevelEditor
                     Option.Do(value_option, (value) => {
                         double size;
                         // The TryParse result is not checked. Input that fails to parse sets the
-                        // grid size to 0. Parsing uses the current culture, while the default
-                        // value shown is formatted with the invariant culture.
+                        // grid size to 0.
                         double.TryParse(value, out size);
 
                         _level_editing_service.GridSize = size;
                     });
                 },
                 Option.Some(""),
-                _level_editing_service.GridSize.ToString(CultureInfo.InvariantCulture),
+                _level_editing_service.GridSize.ToString(CultureInfo.CurrentCulture),
                 (v) => DialogServiceHelper.ValidateInputIsDouble(v, 0));
         }
 

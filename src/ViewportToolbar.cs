@@ -166,7 +166,7 @@ namespace Stingray.Module.LevelEditor
 					});
 				},
 				Option.Some(""),
-				_level_editing_service.GridStepSize.ToString(CultureInfo.InvariantCulture),
+				_level_editing_service.GridStepSize.ToString(CultureInfo.CurrentCulture),
 				v => DialogServiceHelper.ValidateInputIsDouble(v, 0.0)
 				);
 		}
@@ -220,7 +220,7 @@ namespace Stingray.Module.LevelEditor
 					});
 				},
 				Option.Some(""),
-				_level_editing_service.GridRotationStepSize.ToString(CultureInfo.InvariantCulture),
+				_level_editing_service.GridRotationStepSize.ToString(CultureInfo.CurrentCulture),
 				v => DialogServiceHelper.ValidateInputIsDouble(v, 0.0)
 				);
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -38,6 +39,15 @@ public abstract class HostTest : IDisposable
         host.LevelEditing.LoadLevel(path);
         host.LevelEditing.Calls.Clear();
         return host;
+    }
+
+    /// <summary>Runs the steps as a user whose culture is the one named.</summary>
+    protected static void InCulture(string name, Action steps)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo(name);
+        try { steps(); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     protected static Dictionary<string, object> Viewport(int index)

@@ -164,6 +164,14 @@ public class MenuTests : HostTest
         host.Host.RunMenu("Edit/Grid Size...");
         host.Host.Cancel();
         Assert.Equal(4.5, host.LevelEditing.GridSize);
+
+        // A comma-decimal user accepts the size as shown and keeps it.
+        InCulture("de-DE", () => {
+            host.Host.RunMenu("Edit/Grid Size...");
+            Assert.EndsWith("[4,5]", host.Host.Calls.Last());
+            host.Host.Answer("4,5");
+        });
+        Assert.Equal(4.5, host.LevelEditing.GridSize);
     }
 
     [Fact]

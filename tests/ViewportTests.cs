@@ -209,6 +209,13 @@ public class ViewportTests : HostTest
         Assert.True(host.LevelEditing.SnapToGrid);
         host.Marshalling.Invoke(RemoteName, "ShowGridOptionsContextMenu");
         Assert.Contains("[ ] 5m, [x] Custom (0.25) ..., -, [ ] Absolute, [x] Relative", host.Host.Calls.Last());
+
+        InCulture("de-DE", () => {
+            host.Marshalling.Invoke(RemoteName, "ShowCustomGridOption");
+            Assert.EndsWith("[0,25]", host.Host.Calls.Last());
+            host.Host.Answer("0,25");
+        });
+        Assert.Equal(0.25, host.LevelEditing.GridStepSize);
     }
 
     [Fact]
