@@ -162,7 +162,7 @@ namespace Stingray.Module.LevelEditor
 
             string entity_name = Path.GetFileNameWithoutExtension(project_relative_asset_path);
             // Passing null to ChangeExtension strips the extension. For example,
-            // "entities/box.entity" gives the resource name "entities/box", and 156 gives the name
+            // "entities/box.entity" gives the resource name "entities/box", and entity_name above is
             // "box".
             var entity_path = new ResourceName(Path.ChangeExtension(project_relative_asset_path, null));
 
@@ -1101,7 +1101,7 @@ namespace Stingray.Module.LevelEditor
         private static void AddConnectToDeviceToContextMenu(ContextMenu menu, IEnumerable<IEngine> remote_engines, Action<Guid> start_engine, Action<Guid> stop_engine, Action open_connections)
         {
             // Clicking a stopped target starts it and clicking a running one stops it. Which
-            // delegate applies is chosen per item at 1013 from IsRunning.
+            // delegate applies is chosen per item below from IsRunning.
             var stopped_target_clicked = new ContextMenuDelegate(result => start_engine.Invoke(Guid.Parse(result.ItemId)));
             var started_target_clicked = new ContextMenuDelegate(result => stop_engine.Invoke(Guid.Parse(result.ItemId)));
             var options_menu_clicked   = new ContextMenuDelegate(result => open_connections.Invoke());
@@ -1126,7 +1126,7 @@ namespace Stingray.Module.LevelEditor
                 // Cast throws InvalidCastException if any engine that passed the filter is not a
                 // RemoteEngine.
                 remote_platforms.Cast<RemoteEngine>().ForEach(re => {
-                    // The item id is the target Guid as a string. The delegates at 995 and 996
+                    // The item id is the target Guid as a string. The click delegates above
                     // parse it back, so the id must stay in Guid format.
                     connect_to_device_menu.AddAction(re.Target.Id.ToString(), label: re.Target.Name, executed: re.IsRunning ? started_target_clicked : stopped_target_clicked, checkable: true, is_checked: re.IsRunning);
                 });
