@@ -34,14 +34,14 @@ namespace Stingray.Module.LevelEditor
 			if (path.Length < 4)
 				return false;
 
-			var sjon = PathUtils.CanonicalPath(path);
+			var canonical_path = PathUtils.CanonicalPath(path);
 
 			// The canonical path is put inside a quoted string in the command sent to every
 			// running editor, so the path is normalized first.
-			_engine_service.SendToEditors("LevelEditing.selection:export_to(\"{0}\")", sjon);
+			_engine_service.SendToEditors("LevelEditing.selection:export_to(\"{0}\")", canonical_path);
 				_log_service.AddMessage(LogMessageType.Info, string.Format("{0} \"{1}\".", 
 					"Exported selected units to",
-					sjon
+					canonical_path
 					)
 				);
 				return true;
