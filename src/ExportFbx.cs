@@ -39,12 +39,8 @@ namespace Stingray.Module.LevelEditor
 			// The canonical path is put inside a quoted string in the command sent to every
 			// running editor, so the path is normalized first.
 			_engine_service.SendToEditors("LevelEditing.selection:export_to(\"{0}\")", canonical_path);
-				_log_service.AddMessage(LogMessageType.Info, string.Format("{0} \"{1}\".", 
-					"Exported selected units to",
-					canonical_path
-					)
-				);
-				return true;
+			_log_service.AddMessage(LogMessageType.Info, "Exported selected units to \"{0}\".", canonical_path);
+			return true;
 		}
 
 		public bool Save()
