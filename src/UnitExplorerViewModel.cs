@@ -43,18 +43,18 @@ namespace Stingray.Module.LevelEditor
 			CustomEditorDescriptor.CssFiles.Add(PathUtils.CombineWithForwardSlashes(editor_path, "css", "unit-explorer.css"));
 		}
 
-		public void EditComponents(List<object> component)
+		public void EditComponents(List<object> components)
 		{
 			// An empty component list resets the property scope to the whole unit, so the editor
 			// falls back to showing all of its properties rather than nothing.
 			_object_editing_service.PerformChangePropertyScopeCommand(Make.ReadOnlyCollection.Of<object>(CurrentUnitViewModel),
-				component.Count > 0 ? component.ToReadOnlyList() : Make.ReadOnlyCollection.Of<object>(CurrentUnitViewModel));
+				components.Count > 0 ? components.ToReadOnlyList() : Make.ReadOnlyCollection.Of<object>(CurrentUnitViewModel));
 
 			// Only a single chosen component maps to one scene element; with several or none, the
 			// viewport selection is left unchanged, and outside sub-object mode it is never
 			// touched.
-			if (component.Count == 1 && _level_editing_service.IsSubObjectModeActive)
-				CurrentUnitViewModel.GetComponentSceneElement(component[0])
+			if (components.Count == 1 && _level_editing_service.IsSubObjectModeActive)
+				CurrentUnitViewModel.GetComponentSceneElement(components[0])
 					.Do(element => _level_editing_service.SelectElement(element));
 		}
 
